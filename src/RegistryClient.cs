@@ -302,9 +302,6 @@ namespace Think.Service.Registry
                     {
                         swJSONPayload.Write(jsonPacket);
                     }
-                    // The StreamWriter has already disposed the request stream when its using
-                    // block ended.
-                    stream.Flush();
                 }
 
                 try
