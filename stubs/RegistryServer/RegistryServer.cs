@@ -40,6 +40,13 @@ public class RegistryServer : IDisposable
         _ = ServeUdp();
     }
 
+    public void Dispose()
+    {
+        _http.Close();
+        _udp.Dispose();
+    }
+    #endregion
+    #region Private methods
     /// <summary>
     /// Does the work that a request packet asks for and returns the reply packet.
     /// </summary>
@@ -73,13 +80,6 @@ public class RegistryServer : IDisposable
         }
     }
 
-    public void Dispose()
-    {
-        _http.Close();
-        _udp.Dispose();
-    }
-    #endregion
-    #region Private methods
     private async Task ServeHttp()
     {
         while (_http.IsListening)
