@@ -62,7 +62,7 @@ public class RegistryClientTests : IDisposable
     private RegistryClient Client(string host, ushort port, params ServiceInfo[] services) =>
         new RegistryClient(services, host: host, port: port, exceptionHandling: e => { lock (_errors) _errors.Add(e); });
 
-    private static Filter[] Filter(string name = null, string role = null) => new[]
+    private static Filter[] WebFilter(string name = null, string role = null) => new[]
     {
         new Filter() { Type = "WEB", Name = name, Attributes = role == null ? new() : new() { ["role"] = role } },
     };
@@ -77,7 +77,7 @@ public class RegistryClientTests : IDisposable
         client.ServiceDiscovered += (s, e) => discovered.Add(e.Info);
 
         Assert.Equal(ServicePacketType.ConfirmRegister, Assert.Single(await client.RegisterService()).Type);
-        var reply = Assert.Single(await client.DiscoverService(Filter(), timeoutMilliseconds: 5000));
+        var reply = Assert.Single(await client.DiscoverService(WebFilter(), timeoutMilliseconds: 5000));
 
         Assert.Equal(ServicePacketType.ConfirmDiscover, reply.Type);
         foreach (var service in new[] { web, api })
@@ -98,8 +98,8 @@ public class RegistryClientTests : IDisposable
         var client = Client("localhost", _port, web, api);
         await client.RegisterService();
 
-        var byName = Assert.Single(await client.DiscoverService(Filter(name: "api"), timeoutMilliseconds: 5000)).Info;
-        var byRole = Assert.Single(await client.DiscoverService(Filter(role: "front"), timeoutMilliseconds: 5000)).Info;
+        var byName = Assert.Single(await client.DiscoverService(WebFilter(name: "api"), timeoutMilliseconds: 5000)).Info;
+        var byRole = Assert.Single(await client.DiscoverService(WebFilter(role: "front"), timeoutMilliseconds: 5000)).Info;
 
         Assert.NotEmpty(byName);
         Assert.All(byName, i => Assert.Equal(api.Id, i.Id));
@@ -134,7 +134,7 @@ public class RegistryClientTests : IDisposable
 
         Assert.Equal(ServicePacketType.ConfirmDeregister, reply.Type);
         Assert.NotEmpty(reply.Info);
-        Assert.Empty(Assert.Single(await client.DiscoverService(Filter(), timeoutMilliseconds: 5000)).Info);
+        Assert.Empty(Assert.Single(await client.DiscoverService(WebFilter(), timeoutMilliseconds: 5000)).Info);
     }
 
     [Fact]
@@ -162,7 +162,7 @@ public class RegistryClientTests : IDisposable
         var client = Client(null, _port, web);
 
         Assert.Contains(await client.RegisterService(), p => p.Type == ServicePacketType.ConfirmRegister && p.Info.Any(i => i.Id == web.Id));
-        Assert.Contains(await client.DiscoverService(Filter(), timeoutMilliseconds: 1500), p => p.Type == ServicePacketType.ConfirmDiscover && p.Info.Any(i => i.Id == web.Id));
+        Assert.Contains(await client.DiscoverService(WebFilter(), timeoutMilliseconds: 1500), p => p.Type == ServicePacketType.ConfirmDiscover && p.Info.Any(i => i.Id == web.Id));
         Assert.Contains(await client.PingService(), p => p.Type == ServicePacketType.ConfirmPing && p.Info.Any(i => i.Id == web.Id));
         Assert.Contains(await client.DeregisterService(), p => p.Type == ServicePacketType.ConfirmDeregister && p.Info.Any(i => i.Id == web.Id));
         Assert.Empty(_errors);
