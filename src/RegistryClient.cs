@@ -200,9 +200,12 @@ namespace Think.Service.Registry
                     timeout = timeoutToken.Token;
                 }
 
+                // The linked source is disposed when the request ends, so its registration on the
+                // external token does not outlive the call.
+                using CancellationTokenSource linkedSource = token != null && timeout != null ? CancellationTokenSource.CreateLinkedTokenSource(timeout.Value, token.Value) : null;
                 CancellationToken? linkedToken = null;
                 if (token != null && timeout != null)
-                    linkedToken = CancellationTokenSource.CreateLinkedTokenSource(timeout.Value, token.Value).Token;
+                    linkedToken = linkedSource.Token;
                 else if (token != null)
                     linkedToken = token;
                 else if (timeout != null)
@@ -270,6 +273,7 @@ namespace Think.Service.Registry
                         .Where(n => n.OperationalStatus == OperationalStatus.Up && n.SupportsMulticast)
                         .Where(n => n.NetworkInterfaceType != NetworkInterfaceType.Loopback)
                         .SelectMany(n => n.GetIPProperties().UnicastAddresses)
+                        .Where(a => a.Address.AddressFamily == AddressFamily.InterNetwork)
                         .SelectMany(a => packet.Info.Select(x =>
                         {
                             var info = x.Clone() as ServiceInfo;
@@ -278,7 +282,7 @@ namespace Think.Service.Registry
                             return info;
                         }))
                         .Where(x => x != null)
-                        .ToArray() ?? packet.Info
+                        .ToArray() is { Length: > 0 } infos ? infos : packet.Info
                 };
                 var jsonPacket = JsonSerializer.Serialize(p, _options);
                 string responseText = null;
