@@ -204,7 +204,7 @@ namespace Think.Service.Registry
                 // external token does not outlive the call.
                 using CancellationTokenSource linkedSource = token != null && timeout != null ? CancellationTokenSource.CreateLinkedTokenSource(timeout.Value, token.Value) : null;
                 CancellationToken? linkedToken = null;
-                if (token != null && timeout != null)
+                if (linkedSource != null)
                     linkedToken = linkedSource.Token;
                 else if (token != null)
                     linkedToken = token;
