@@ -291,7 +291,7 @@ namespace Think.Service.Registry
                 // only when the caller gives one.
                 var req = (HttpWebRequest)WebRequest.Create(url);
                 req.KeepAlive = false;
-                req.Method = "POST".ToUpper();
+                req.Method = "POST";
                 req.ContentType = "application/json";
                 req.Accept = "application/json";
                 if (timeoutMilliseconds.HasValue)
