@@ -472,8 +472,8 @@ namespace Think.Service.Registry
 
                     try
                     {
-                        var res1 = await client.ReceiveAsync();
-                        res = JsonSerializer.Deserialize<ServicePacket>(Encoding.UTF8.GetString(res1.Buffer), _options);
+                        var received = await client.ReceiveAsync();
+                        res = JsonSerializer.Deserialize<ServicePacket>(Encoding.UTF8.GetString(received.Buffer), _options);
                     }
                     catch (OperationCanceledException)
                     {
@@ -488,7 +488,6 @@ namespace Think.Service.Registry
                     // Runs on every pass, including failed or cancelled receives; ProcessResponse
                     // ignores the null res these leave behind.
                     ProcessResponse(inernalAction, results, res);
-                    res = null;
                 }
             }
 
