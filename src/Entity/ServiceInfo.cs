@@ -98,7 +98,7 @@ public class ServiceInfo : ICloneable
 
     public object Clone()
     {
-        var desc = new ServiceInfo()
+        return new ServiceInfo()
         {
             Id = this.Id,
             Level = this.Level,
@@ -110,6 +110,5 @@ public class ServiceInfo : ICloneable
             Expire = this.Expire,
             Attributes = this.Attributes.ToDictionary(k => k.Key, v => v.Value),
         };
-        return desc;
     }
 }

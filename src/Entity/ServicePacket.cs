@@ -43,12 +43,11 @@ public class ServicePacket : ICloneable
     {
         var infoArray = Info.Select(x => x.Clone()).Where(x => x != null).Cast<ServiceInfo>()?.ToArray();
 
-        var desc = new ServicePacket()
+        return new ServicePacket()
         {
             Version = this.Version,
             Type = this.Type,
             Info = infoArray ?? new ServiceInfo[0],
         };
-        return desc;
     }
 }
